@@ -2,6 +2,7 @@
 // It answers on http://127.0.0.1:PORT/ only what the host app calls, each answer worked out
 // from the request and the accounts on its command line:
 //   mono BrokerStub.exe PORT EMAIL:PASSWORD[:BASE32SECRET] ...   (a secret turns on two-factor)
+// It also serves the installer stand-in, built beside it, at /download/SydeVexSetup.exe.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -63,6 +64,13 @@ namespace SydeVex.Stubs
         private void Handle(HttpListenerContext ctx)
         {
             var path = ctx.Request.Url.AbsolutePath;
+            if (path == "/download/SydeVexSetup.exe")
+            {
+                var exe = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SydeVexSetup.exe"));
+                ctx.Response.OutputStream.Write(exe, 0, exe.Length);
+                ctx.Response.Close();
+                return;
+            }
             var body = json.DeserializeObject(new StreamReader(ctx.Request.InputStream).ReadToEnd()) as Dictionary<string, object> ?? new Dictionary<string, object>();
             Func<string, string> field = k => body.ContainsKey(k) && body[k] != null ? body[k].ToString() : "";
             var email = field("email");

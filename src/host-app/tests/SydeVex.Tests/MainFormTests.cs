@@ -145,6 +145,23 @@ namespace SydeVex.Tests
         }
 
         [Fact]
+        public void UpdateDownloadsAndOpensTheInstaller()
+        {
+            var downloaded = Path.Combine(Path.GetTempPath(), "SydeVexSetup.exe");
+            File.Delete(downloaded);
+            HostCtl.WriteFabric("device-1", "device-token", "acct-1", "Den PC");
+            Start();
+            WaitFor("Update");
+            Click("Update");
+            WaitFor("The installer opened");
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SydeVexSetup.exe")), File.ReadAllBytes(downloaded));
+
+            broker.Stop();
+            Click("Update");
+            WaitFor("Update download failed");
+        }
+
+        [Fact]
         public void UninstallStopsAndRemovesTheTasksAndClearsTheRegistration()
         {
             HostCtl.WriteFabric("device-1", "device-token", "acct-1", "Den PC");
