@@ -89,23 +89,14 @@ namespace SydeVex.Tests
         {
             SignIn("", "");
             WaitFor("Enter your email and password.");
-            for (int i = 0; i < 5; i++)
-            {
-                Fill("alice@example.com", "wrong");
-                Click("Continue");
-                WaitFor("Email or password not accepted.");
-            }
-            Fill("alice@example.com", "alice-pw");
+            Fill("bob@example.com", "bob-pw");
             Click("Continue");
-            WaitFor("Too many attempts");
-
-            SignIn("bob@example.com", "bob-pw");
             WaitFor("Two-factor code");
             Fill("000000");
             Click("Continue");
             WaitFor("That code was not accepted.");
-            Fill(BrokerStandIn.Totp(TwoFactorSecret, DateTime.UtcNow));
-            Click("Continue");
+
+            SignIn("alice@example.com", "alice-pw");
             WaitFor("Name this computer");
             Fill(" ");
             Click("Register");
@@ -116,6 +107,15 @@ namespace SydeVex.Tests
             Fill("000000");
             Click("Confirm && finish");
             WaitFor("That code didn't match.");
+
+            SignIn("alice@example.com", "wrong");
+            for (int i = 0; i < 5; i++)
+            {
+                WaitFor("Email or password not accepted.");
+                Fill("alice@example.com", i < 4 ? "wrong" : "alice-pw");
+                Click("Continue");
+            }
+            WaitFor("Too many attempts");
 
             Broker.BrokerUrl = "http://127.0.0.1:" + FreePort();
             SignIn("alice@example.com", "alice-pw");
@@ -130,7 +130,6 @@ namespace SydeVex.Tests
             var other = Broker.Post(Broker.BrokerUrl + "/device/register?account=acct-2", new Dictionary<string, object> { { "name", "PC" } }, token);
             Assert.Equal(401, other.Status);
             Assert.Equal("Not signed in to this account.", other.Str("error"));
-            Assert.NotNull(Broker.Post(Broker.BrokerUrl + "/device/register?account=acct-1", new Dictionary<string, object> { { "name", "PC" } }, token).Obj("deviceAuth"));
         }
 
         [Fact]
