@@ -67,7 +67,7 @@ namespace SydeVex.Tests
             Assert.Equal("acct-1", fabric["accountId"]);
             Assert.Equal("Studio PC", fabric["name"]);
             Assert.All(fabric.Values, v => Assert.NotEmpty((string)v));
-            AssertTasks("Running", "Running");
+            AssertTasksRunning();
 
             Start();   // a restart still shows the registration
             WaitFor("Studio PC");
@@ -140,7 +140,7 @@ namespace SydeVex.Tests
             WaitFor("Registered — needs the agent running");
             Click("Start");
             WaitFor("Online & ready");
-            AssertTasks("Running", "Running");
+            AssertTasksRunning();
         }
 
         [Fact]
@@ -196,10 +196,10 @@ namespace SydeVex.Tests
             form.Show();
         }
 
-        private void AssertTasks(string relay, string agent)
+        private void AssertTasksRunning()
         {
-            Assert.Equal(relay, File.ReadAllText(Path.Combine(tasksDir, "SydeVexRelay")).Trim());
-            Assert.Equal(agent, File.ReadAllText(Path.Combine(tasksDir, "SydeVexAgent")).Trim());
+            Assert.Equal("Running", File.ReadAllText(Path.Combine(tasksDir, "SydeVexRelay")).Trim());
+            Assert.Equal("Running", File.ReadAllText(Path.Combine(tasksDir, "SydeVexAgent")).Trim());
         }
 
         private static IEnumerable<Control> All(Control parent)
