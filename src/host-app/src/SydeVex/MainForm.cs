@@ -93,6 +93,7 @@ namespace SydeVex
         {
             content.Tag = "dashboard";
             content.SuspendLayout();
+            for (int i = content.Controls.Count - 1; i >= 0; i--) content.Controls[i].Dispose();
             content.Controls.Clear();
             int y = 6;
 

@@ -138,8 +138,10 @@ namespace SydeVex.Tests
             HostCtl.WriteFabric("device-1", "device-token", "acct-1", "Den PC");
             Start();
             WaitFor("Registered — needs the agent running");
+            var stopped = All(form).Single(c => c.Text == "Registered — needs the agent running");
             Click("Start");
             WaitFor("Online & ready");
+            Assert.True(stopped.IsDisposed);   // the redraw releases the old dashboard
             AssertTasksRunning();
         }
 
