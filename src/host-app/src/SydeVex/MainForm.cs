@@ -25,7 +25,7 @@ namespace SydeVex
         // session state
         private string token = "", accountId = "", pending = "", pendingDeviceId = "", otpauth = "";
         private string computerName = Environment.MachineName;
-        private string email0 = "";
+        private string pendingEmail = "";
         private string deviceTokenScratch = "";
         private bool registered;
         private bool relayRunning, agentRunning;
@@ -218,7 +218,7 @@ namespace SydeVex
             if (resp.Status == 429) { ShowSignIn(); Warn("Too many attempts — locked briefly. Wait, then retry."); return; }
             var tok = resp.Str("token");
             if (tok.Length > 0) { token = tok; accountId = resp.Str("accountId"); ShowNaming(); return; }
-            if (resp.Bool("need2fa")) { pending = resp.Str("pending"); email0 = email; ShowTwoFactor(); return; }
+            if (resp.Bool("need2fa")) { pending = resp.Str("pending"); pendingEmail = email; ShowTwoFactor(); return; }
             ShowSignIn();
             Warn(resp.Status == 0 ? "Couldn't reach the server. Check your connection." : "Unexpected response. Try again.");
         }
@@ -245,7 +245,7 @@ namespace SydeVex
             if (code.Length < 6) { Warn("Enter the 6-digit code."); return; }
             ShowWorking("Checking code…");
             string url = Broker.BrokerUrl.TrimEnd('/') + "/login/totp";
-            var resp = await Task.Run(() => Broker.Post(url, Dict("email", email0, "pending", pending, "code", code), null));
+            var resp = await Task.Run(() => Broker.Post(url, Dict("email", pendingEmail, "pending", pending, "code", code), null));
             var tok = resp.Str("token");
             if (tok.Length > 0) { token = tok; accountId = resp.Str("accountId"); ShowNaming(); return; }
             ShowTwoFactor();
@@ -336,10 +336,10 @@ namespace SydeVex
                 HostCtl.WriteFabric(pendingDeviceId, deviceTokenScratch,
                     accountId, computerName);
             }
-            catch (Exception WriteExc)
+            catch (Exception ex)
             {
                 ShowDashboard();
-                Warn("Registered, but saving the config failed (" + WriteExc.Message + "). Remove this device on the website and try again.");
+                Warn("Registered, but saving the config failed (" + ex.Message + "). Remove this device on the website and try again.");
                 return;
             }
             await Task.Run(() => HostCtl.StartTasks());
