@@ -381,8 +381,7 @@ namespace SydeVex
         }
         private Button BackButton(int x, int y)
         {
-            var b = new Button { Text = "Back", Location = new Point(x, y), Size = new Size(90, 34), FlatStyle = FlatStyle.System };
-            return b;
+            return new Button { Text = "Back", Location = new Point(x, y), Size = new Size(90, 34), FlatStyle = FlatStyle.System };
         }
         // Green / amber status indicator (a small filled circle).
         private void AddDot(int x, int y, Color c)
